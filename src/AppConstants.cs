@@ -1,0 +1,10 @@
+namespace SolreLia
+{
+    internal static class AppConstants
+    {
+        /// <summary>
+        /// Maximum number of upload attempts.
+        /// </summary>
+        public const int MaxUploadRetries = 3;
+    }
+}
