@@ -46,12 +46,11 @@ namespace SolreLia
                 Size = new Size(276, 23)
             };
 
-            // The OK button's DialogResult would close the form on its own; OnOk overrides it when
-            // the input is invalid.
+            // The OK button has no DialogResult of its own: OnOk sets OK only for valid input, since
+            // Mono closes a modal form as soon as a button's DialogResult is applied.
             _okButton = new Button
             {
                 Text = "OK",
-                DialogResult = DialogResult.OK,
                 Location = new Point(132, 75),
                 Size = new Size(75, 23)
             };
@@ -84,8 +83,7 @@ namespace SolreLia
             {
                 MessageBox.Show("Please enter a positive whole number.",
                     "Invalid Input", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                // Setting None cancels the close that the button's DialogResult would trigger,
-                // leaving the dialog open for another try.
+                // None leaves the dialog open for another try.
                 DialogResult = DialogResult.None;
             }
         }

@@ -482,7 +482,7 @@ namespace SolreLia.Adapters.LMU
         // Synth Session
         // ============================================================
 
-        public async Task<(bool success, string resultMsg, bool usedFallback)> GenerateSynthSessionAsync(AppConfig config)
+        public async Task<(bool Ok, string Msg, bool PersonalBest)> GenerateSynthSessionAsync(AppConfig config)
         {
             DebugLog.Info($"[{SimName}] Generating synthesized session for {SynthTrackName}...");
             try
@@ -511,7 +511,7 @@ namespace SolreLia.Adapters.LMU
             }
         }
 
-        public async Task<(bool success, string resultMsg, bool usedFallback)> GenerateUnknownSynthSessionAsync(AppConfig config)
+        public async Task<(bool Ok, string Msg, bool PersonalBest)> GenerateUnknownSynthSessionAsync(AppConfig config)
         {
             DebugLog.Info($"[{SimName}] Generating UNKNOWN synth session...");
             try
