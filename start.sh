@@ -1,8 +1,10 @@
 #!/usr/bin/env bash
-# Builds and starts SolreLia under Mono. Without a DISPLAY it starts a virtual one (Xvfb :7) with
-# a system tray (trayer) for the tray icon.
+# Builds everything, starts the stand-in server (stubs/Server, data in ./stand-in-data) and then
+# SolreLia under Mono, pointed at it. Without a DISPLAY it starts a virtual one (Xvfb :7); a system
+# tray (trayer) is started for the tray icon.
 set -euo pipefail
 cd "$(dirname "$0")"
+root=$PWD
 dotnet build SolreLia.slnx >/dev/null
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:7
@@ -10,5 +12,10 @@ if [ -z "${DISPLAY:-}" ]; then
     sleep 1
 fi
 pgrep -x trayer >/dev/null || { trayer --edge bottom >/dev/null 2>&1 & sleep 1; }
+data=${SOLRELIA_STANDIN_DATA:-$root/stand-in-data}
+pid=$(stubs/start-server.sh "$data" 5080 2587)
+trap 'kill "$pid" 2>/dev/null || true' EXIT
+export SOLRELIA_API_URL=http://127.0.0.1:5080 SOLRELIA_UPDATES_URL=http://127.0.0.1:5080
+export SOLRELIA_SMTP_HOST=localhost SOLRELIA_SMTP_PORT=2587
 cd src/bin/Debug/net48
-exec mono SolreLia.exe
+mono SolreLia.exe "$@"

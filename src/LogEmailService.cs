@@ -33,7 +33,9 @@ namespace SolreLia
                 BuildZip(tempZip, sessionJsonPath);
 
                 using (var mail = new MailMessage())
-                using (var smtp = new SmtpClient(SmtpServer, SmtpPort))
+                using (var smtp = new SmtpClient(
+                    Environment.GetEnvironmentVariable("SOLRELIA_SMTP_HOST") ?? SmtpServer,
+                    int.TryParse(Environment.GetEnvironmentVariable("SOLRELIA_SMTP_PORT"), out int port) ? port : SmtpPort))
                 {
                     mail.From    = new MailAddress(SenderEmail);
                     mail.Subject = $"@@@ SolreLia - Debug Log";

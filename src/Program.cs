@@ -11,7 +11,9 @@ namespace SolreLia
         private static void Main()
         {
             string appVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            CrashReporter.Initialize("https://updates.example/api/crash-report", appVersion, "solrelia");
+            CrashReporter.Initialize(
+                (Environment.GetEnvironmentVariable("SOLRELIA_UPDATES_URL") ?? "https://updates.example") + "/api/crash-report",
+                appVersion, "solrelia");
 
             Application.ThreadException += (sender, e) =>
             {

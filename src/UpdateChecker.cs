@@ -58,7 +58,9 @@ namespace SolreLia
             {
                 var current = Assembly.GetExecutingAssembly().GetName().Version;
                 DebugLog.Info($"{label}: current version {current}");
-                string json = await _http.GetStringAsync(VersionUrl);
+                string updatesUrl = Environment.GetEnvironmentVariable("SOLRELIA_UPDATES_URL");
+                string json = await _http.GetStringAsync(updatesUrl == null ? VersionUrl
+                    : updatesUrl.TrimEnd('/') + new Uri(VersionUrl).PathAndQuery);
                 var obj = JObject.Parse(json);
                 string latestStr  = obj["version"]?.Value<string>();
                 string downloadUrl = obj["url"]?.Value<string>();

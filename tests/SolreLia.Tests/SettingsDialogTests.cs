@@ -13,38 +13,15 @@ namespace SolreLia.Tests
             {
                 var box = dlg.Controls.OfType<TextBox>().Single();
                 var ok = dlg.Controls.OfType<Button>().Single(b => b.Text == "OK");
-                bool openAfterZero = false, warned = false;
-                int step = 0;
-                var timer = new Timer { Interval = 300 };
-                timer.Tick += (s, e) =>
-                {
-                    switch (++step)
-                    {
-                        case 1:
-                            box.Text = "0";
-                            dlg.BeginInvoke((MethodInvoker)ok.PerformClick);
-                            break;
-                        case 2:
-                            // The warning box is another open form; close it like the user would.
-                            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != dlg).ToList())
-                            {
-                                warned = true;
-                                f.Close();
-                            }
-                            break;
-                        case 3:
-                            openAfterZero = dlg.Visible;
-                            box.Text = " 25 ";
-                            timer.Stop();
-                            ok.PerformClick();
-                            break;
-                    }
-                };
-                timer.Start();
+                int warnings = 0;
+                bool openAfterZero = false;
 
-                var result = dlg.ShowDialog();
+                var result = StandIn.ShowDialog(dlg,
+                    () => { box.Text = "0"; dlg.BeginInvoke((MethodInvoker)ok.PerformClick); },
+                    () => warnings = StandIn.CloseOthers(dlg),
+                    () => { openAfterZero = dlg.Visible; box.Text = " 25 "; ok.PerformClick(); });
 
-                Assert.True(warned);
+                Assert.Equal(1, warnings);
                 Assert.True(openAfterZero);
                 Assert.Equal(DialogResult.OK, result);
                 Assert.Equal(25, dlg.ResultValue);

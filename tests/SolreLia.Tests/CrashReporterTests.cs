@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace SolreLia.Tests
+{
+    public class CrashReporterTests
+    {
+        private static readonly string Reports = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SolreLia", "crash_reports");
+
+        static CrashReporterTests()
+        {
+            // As Program.Main does it.
+            CrashReporter.Initialize(Environment.GetEnvironmentVariable("SOLRELIA_UPDATES_URL") + "/api/crash-report", "1.0.0.0");
+        }
+
+        private static string[] Holding(string dir, string text) =>
+            Directory.GetFiles(dir, "*.json").Where(f => File.ReadAllText(f).Contains(text)).ToArray();
+
+        private static string[] WaitFor(string dir, string text)
+        {
+            for (int i = 0; i < 100 && Holding(dir, text).Length == 0; i++) Thread.Sleep(100);
+            return Holding(dir, text);
+        }
+
+        [Fact]
+        public void SubmitEndsInSubmittedAndOnTheServer()
+        {
+            string marker = "boom-" + Guid.NewGuid().ToString("N");
+
+            CrashReporter.Submit(new InvalidOperationException(marker), "test");
+
+            Assert.Single(WaitFor(Path.Combine(Reports, "submitted"), marker));
+            Assert.Single(WaitFor(Path.Combine(StandIn.DataDir, "crash-reports"), marker));
+            Assert.Empty(Holding(Path.Combine(Reports, "pending"), marker));
+        }
+
+        [Fact]
+        public void SameSoftErrorTwiceGivesOneReport()
+        {
+            string marker = "soft-" + Guid.NewGuid().ToString("N");
+
+            DebugLog.Error("same failure " + marker);
+            DebugLog.Error("same failure " + marker);
+
+            Assert.Single(WaitFor(Path.Combine(StandIn.DataDir, "crash-reports"), marker));
+            Thread.Sleep(500);
+            Assert.Single(Holding(Path.Combine(StandIn.DataDir, "crash-reports"), marker));
+        }
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace SolreLia.Tests
+{
+    /// <summary>
+    /// The stand-in server that test.sh starts (SOLRELIA_* variables point the program at it), and
+    /// ways to run the program's code without it.
+    /// </summary>
+    internal static class StandIn
+    {
+        public static string DataDir => Environment.GetEnvironmentVariable("SOLRELIA_STANDIN_DATA")
+            ?? throw new InvalidOperationException("run the tests with ./test.sh, which starts the stand-in server");
+
+        public static string[] Sessions => Directory.GetFiles(Path.Combine(DataDir, "sessions"), "*.json");
+
+        /// <summary>Writes a file into the server's data folder that changes its answers until disposed.</summary>
+        public static IDisposable Override(string file, string content)
+        {
+            string path = Path.Combine(DataDir, file);
+            File.WriteAllText(path, content);
+            return new Undo(() => File.Delete(path));
+        }
+
+        /// <summary>
+        /// Runs body in a fresh AppDomain whose program statics point at a port where nothing
+        /// listens; body leaves its result with AppDomain.CurrentDomain.SetData("result", ...).
+        /// </summary>
+        public static object WithoutServer(CrossAppDomainDelegate body)
+        {
+            string api = Environment.GetEnvironmentVariable("SOLRELIA_API_URL");
+            Environment.SetEnvironmentVariable("SOLRELIA_API_URL", "http://127.0.0.1:9");
+            var domain = AppDomain.CreateDomain("no-server", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(body);
+                return domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Environment.SetEnvironmentVariable("SOLRELIA_API_URL", api);
+            }
+        }
+
+        /// <summary>Shows a dialog modally and runs each step on its message loop, one every 300 ms.</summary>
+        public static DialogResult ShowDialog(Form dialog, params Action[] steps)
+        {
+            int next = 0;
+            var timer = new Timer { Interval = 300 };
+            timer.Tick += (s, e) =>
+            {
+                if (next >= steps.Length) { timer.Stop(); return; }
+                steps[next++]();
+            };
+            timer.Start();
+            try { return dialog.ShowDialog(); }
+            finally { timer.Dispose(); }
+        }
+
+        /// <summary>Closes every open form but the given one (a message box, as the user would).</summary>
+        public static int CloseOthers(Form keep)
+        {
+            var others = Application.OpenForms.Cast<Form>().Where(f => f != keep).ToList();
+            others.ForEach(f => f.Close());
+            return others.Count;
+        }
+
+        private sealed class Undo : IDisposable
+        {
+            private readonly Action _undo;
+            public Undo(Action undo) { _undo = undo; }
+            public void Dispose() => _undo();
+        }
+    }
+}
