@@ -2,6 +2,9 @@
 # Builds everything, starts the stand-in server (stubs/Server, data in ./stand-in-data) and then
 # SolreLia under Mono, pointed at it. Without a DISPLAY it starts a virtual one (Xvfb :7); a system
 # tray (trayer) is started for the tray icon.
+#   ./start.sh                      SolreLia alone
+#   ./start.sh lmu|iracing [input]  SolreLia inside the sim stand-in playing the input (default:
+#                                   stubs/SimPlayer/sample-session.json), which makes the memory maps
 set -euo pipefail
 cd "$(dirname "$0")"
 root=$PWD
@@ -17,5 +20,9 @@ pid=$(stubs/start-server.sh "$data" 5080 2587)
 trap 'kill "$pid" 2>/dev/null || true' EXIT
 export SOLRELIA_API_URL=http://127.0.0.1:5080 SOLRELIA_UPDATES_URL=http://127.0.0.1:5080
 export SOLRELIA_SMTP_HOST=localhost SOLRELIA_SMTP_PORT=2587
-cd src/bin/Debug/net48
-mono SolreLia.exe "$@"
+app=$root/src/bin/Debug/net48/SolreLia.exe
+case "${1:-}" in
+    lmu|iracing) mono "$root/stubs/SimPlayer/bin/Debug/net48/SimPlayer.exe" "$1" \
+                     "$(realpath "${2:-$root/stubs/SimPlayer/sample-session.json}")" "$app" ;;
+    *) mono "$app" ;;
+esac

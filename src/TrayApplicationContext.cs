@@ -62,6 +62,7 @@ namespace SolreLia
                 RegisterAdapter(new Adapters.LMU.LmuAdapter());
                 RegisterAdapter(new Adapters.AssettaCorsa.AccAdapter());
                 RegisterAdapter(new Adapters.F1.F1Adapter());
+                RegisterAdapter(new Adapters.Forza.ForzaAdapter());
 
                 BuildTrayMenu();
                 BuildTrayIcon();

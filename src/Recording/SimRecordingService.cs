@@ -35,6 +35,12 @@ namespace SolreLia.Recording
         /// fields, not the snapshot's, so the gate sees whatever context was last pushed.
         /// </summary>
         private SessionContext       _session;
+        /// <summary>
+        /// The track and session type last reported. Adapters push the same context object each
+        /// time, changed in place, so the previous values are kept here rather than read from it.
+        /// </summary>
+        private string               _lastTrack;
+        private string               _lastSessionType;
         private TelemetryJsonBuilder.SessionMeta _recordingMeta;
 
         // ----------------------------------------------------------------
@@ -66,6 +72,8 @@ namespace SolreLia.Recording
             // Starts with the defaults "unknown"/"Race", so the first real session event always
             // differs from this and counts as a change.
             _session = new SessionContext();
+            _lastTrack       = _session.TrackName;
+            _lastSessionType = _session.SessionType;
 
             _adapter.TelemetryReceived += OnTelemetryReceived;
             _adapter.SessionChanged    += OnSessionChanged;
@@ -121,12 +129,14 @@ namespace SolreLia.Recording
         {
             try
             {
-                string prevTrack   = _session.TrackName;
-                string prevSession = _session.SessionType;
+                string prevTrack   = _lastTrack;
+                string prevSession = _lastSessionType;
                 // Assigned before the change check closes the file, but the file's metadata was
                 // captured at open time in _recordingMeta, so a closing recording keeps its old
                 // track and session.
                 _session = ctx;
+                _lastTrack       = ctx.TrackName;
+                _lastSessionType = ctx.SessionType;
 
                 // If the track or session type changed, close the current file so the
                 // next qualifying frame starts a fresh recording with the correct metadata.
