@@ -20,6 +20,8 @@ pid=$(stubs/start-server.sh "$data" 5080 2587)
 trap 'kill "$pid" 2>/dev/null || true' EXIT
 export SOLRELIA_API_URL=http://127.0.0.1:5080 SOLRELIA_UPDATES_URL=http://127.0.0.1:5080
 export SOLRELIA_SMTP_HOST=localhost SOLRELIA_SMTP_PORT=2587
+# Stand-ins for the Windows programs SolreLia starts: explorer.exe, cmd.exe (and ffmpeg).
+export PATH="$root/stubs/bin:$PATH"
 app=$root/src/bin/Debug/net48/SolreLia.exe
 case "${1:-}" in
     lmu|iracing) mono "$root/stubs/SimPlayer/bin/Debug/net48/SimPlayer.exe" "$1" \

@@ -32,6 +32,10 @@ namespace SolreLia
         public string UserUid { get; set; } = "";
         public string DisplayName { get; set; } = "";
         public bool AutoUpdate { get; set; } = true;
+        /// <summary>
+        /// ffmpeg for screen video during recordings; empty means search PATH.
+        /// </summary>
+        public string FfmpegPath { get; set; } = "";
 
         [Newtonsoft.Json.JsonIgnore]
         public string AppDirectory =>

@@ -37,7 +37,10 @@ namespace SolreLia
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.Run(new TrayApplicationContext());
+                // Disposed when the loop ends, as .NET's own message loop does; Mono's does not,
+                // and an undisposed tray icon then hangs its shutdown.
+                using (var context = new TrayApplicationContext())
+                    Application.Run(context);
             }
         }
     }

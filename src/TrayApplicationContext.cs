@@ -278,11 +278,29 @@ namespace SolreLia
             _menu.Items.Add(_debugItem);
             _menu.Items.Add(_sendLogItem);
             _menu.Items.Add(_resendItem);
+            _menu.Items.Add(BuildSynthMenu());
             _menu.Items.Add(new ToolStripSeparator());
 
             _menu.Items.Add(_autoUpdateItem);
             _menu.Items.Add(_updateItem);
             _menu.Items.Add(exitItem);
+        }
+
+        /// <summary>
+        /// One item per registered sim for each synth generator, in registration order.
+        /// </summary>
+        private ToolStripMenuItem BuildSynthMenu()
+        {
+            var synthItem = new ToolStripMenuItem("Generate Synth Session");
+            foreach (var sim in _sims)
+            {
+                var adapter = sim.Adapter;
+                synthItem.DropDownItems.Add(adapter.SimName, null,
+                    (s, e) => OnGenerateSynth(() => adapter.GenerateSynthSessionAsync(_config)));
+                synthItem.DropDownItems.Add(adapter.SimName + " (unknown track)", null,
+                    (s, e) => OnGenerateSynth(() => adapter.GenerateUnknownSynthSessionAsync(_config)));
+            }
+            return synthItem;
         }
 
         private void BuildTrayIcon()
@@ -500,6 +518,23 @@ namespace SolreLia
                 _resendItem.Text = "Resend Pending Data";
                 // The item is re-enabled only when files are still pending after the attempt.
                 _resendItem.Enabled = SessionUploadQueue.HasPendingFiles();
+            }
+        }
+
+        private async void OnGenerateSynth(Func<Task<(bool Ok, string Msg, bool PersonalBest)>> generate)
+        {
+            DebugLog.Info("User requested a synth session");
+            try
+            {
+                var (ok, msg, _) = await generate();
+                MessageBox.Show(msg, "Generate Synth Session", MessageBoxButtons.OK,
+                    ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+            }
+            catch (Exception ex)
+            {
+                DebugLog.Exception("OnGenerateSynth", ex);
+                MessageBox.Show("Synth session failed: " + ex.Message, "Error",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 

@@ -6,8 +6,10 @@ here="$(cd "$(dirname "$0")" && pwd)"
 data=$1 http=$2 smtp=$3
 bash "$here/Server/make-cert.sh" "$here/Server/certs"
 mkdir -p "$data"
-OPENSSL_CONF="$here/Server/openssl-tls1.cnf" dotnet "$here/Server/bin/Debug/net10.0/StandInServer.dll" --data "$data" --http-port "$http" --smtp-port "$smtp" \
-    --cert "$here/Server/certs/localhost.pfx" >"$data/server.log" 2>&1 &
+OPENSSL_CONF="$here/Server/openssl-tls1.cnf" dotnet "$here/Server/bin/Debug/net10.0/StandInServer.dll" \
+    --data "$data" --http-port "$http" --smtp-port "$smtp" \
+    --cert "$here/Server/certs/localhost.pfx" --installer "$here/Installer/bin/Debug/net48/SolreLia_Setup.exe" \
+    >"$data/server.log" 2>&1 &
 pid=$!
 for _ in $(seq 1 100); do
     if (exec 3<>"/dev/tcp/127.0.0.1/$http") 2>/dev/null; then echo "$pid"; exit 0; fi

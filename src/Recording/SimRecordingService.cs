@@ -26,6 +26,10 @@ namespace SolreLia.Recording
 
         private TelemetryLogger      _logger;
         /// <summary>
+        /// Screen video of the open recording, beside its JSONL; null when ffmpeg was not found.
+        /// </summary>
+        private ScreenRecorder       _screenRecorder;
+        /// <summary>
         /// True only between OpenNewFile and CloseCurrentFile; every close path checks it first, so
         /// closing twice is a no-op.
         /// </summary>
@@ -268,6 +272,17 @@ namespace SolreLia.Recording
             _logger = new TelemetryLogger(_config.TelemetryDirectory, filename);
             _logger.Open();
             _isRecording = true;
+
+            string ffmpeg = ScreenRecorder.ResolveFfmpegPath(_config.FfmpegPath);
+            if (ffmpeg != null)
+            {
+                _screenRecorder = new ScreenRecorder(ffmpeg);
+                if (!_screenRecorder.Start(Path.ChangeExtension(_logger.FilePath, ".mp4")))
+                {
+                    _screenRecorder.Dispose();
+                    _screenRecorder = null;
+                }
+            }
         }
 
         /// <summary>
@@ -286,6 +301,9 @@ namespace SolreLia.Recording
             _isRecording = false;
             _logger?.Close();
             _logger = null;
+            // Dispose stops the capture, waiting for ffmpeg to finish the file.
+            _screenRecorder?.Dispose();
+            _screenRecorder = null;
 
             // Convert JSONL -> JSON and upload entirely off the caller thread
             Task.Run(async () => await ProcessCompletedRecordingAsync(jsonlPath, meta));

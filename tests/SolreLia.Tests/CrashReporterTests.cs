@@ -15,6 +15,9 @@ namespace SolreLia.Tests
         {
             // As Program.Main does it.
             CrashReporter.Initialize(Environment.GetEnvironmentVariable("SOLRELIA_UPDATES_URL") + "/api/crash-report", "1.0.0.0");
+            // A report saved while a drain runs waits for the next one, so let the start-up drain end first.
+            for (int i = 0; i < 100 && Directory.GetFiles(Path.Combine(Reports, "pending"), "*.json").Length > 0; i++) Thread.Sleep(100);
+            Thread.Sleep(500);
         }
 
         private static string[] Holding(string dir, string text) =>

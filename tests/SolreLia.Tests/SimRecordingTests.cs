@@ -187,5 +187,19 @@ namespace SolreLia.Tests
                 .Select(f => (string)JObject.Parse(File.ReadAllText(f))["session_type"]).OrderBy(t => t);
             Assert.Equal(new[] { "Practice", "Race" }, types);
         }
+
+        [Fact]
+        public void RecordingWithFfmpegLeavesTheVideoBesideTheSession()
+        {
+            _config.FfmpegPath = StandIn.RepoFile("stubs/bin/ffmpeg");
+
+            var recorder = RecordLmu(Segments(("Race", 2, 40, true), ("Race", 2, 40, true), ("Race", 2, 40, false)));
+
+            for (int i = 0; i < 100 && recorder.LastSessionJsonPath == null; i++) Thread.Sleep(100);
+            var video = Assert.Single(Directory.GetFiles(_config.TelemetryDirectory, "*.mp4"));
+            Assert.Equal(Path.GetFileNameWithoutExtension(recorder.LastSessionJsonPath), Path.GetFileNameWithoutExtension(video));
+            // The stand-in writes this when it ends on the "q" that stopping sends.
+            Assert.EndsWith("stopped on q\n", File.ReadAllText(video));
+        }
     }
 }

@@ -24,25 +24,36 @@ namespace SolreLia.Tests
             return new Undo(() => File.Delete(path));
         }
 
-        /// <summary>
-        /// Runs body in a fresh AppDomain whose program statics point at a port where nothing
-        /// listens; body leaves its result with AppDomain.CurrentDomain.SetData("result", ...).
-        /// </summary>
+        /// <summary>Runs body in a fresh AppDomain whose program statics point at a port where nothing listens.</summary>
         public static object WithoutServer(CrossAppDomainDelegate body)
         {
             string api = Environment.GetEnvironmentVariable("SOLRELIA_API_URL");
             Environment.SetEnvironmentVariable("SOLRELIA_API_URL", "http://127.0.0.1:9");
-            var domain = AppDomain.CreateDomain("no-server", null, AppDomain.CurrentDomain.SetupInformation);
+            try { return InNewDomain(body); }
+            finally { Environment.SetEnvironmentVariable("SOLRELIA_API_URL", api); }
+        }
+
+        /// <summary>
+        /// Runs body in a fresh AppDomain, so program statics (and Application.Exit) stay there;
+        /// body leaves its result with AppDomain.CurrentDomain.SetData("result", ...).
+        /// </summary>
+        public static object InNewDomain(CrossAppDomainDelegate body)
+        {
+            var domain = AppDomain.CreateDomain("solrelia", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 domain.DoCallBack(body);
                 return domain.GetData("result");
             }
-            finally
-            {
-                AppDomain.Unload(domain);
-                Environment.SetEnvironmentVariable("SOLRELIA_API_URL", api);
-            }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        /// <summary>A file of the checkout, e.g. "stubs/bin/ffmpeg".</summary>
+        public static string RepoFile(string relative)
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "SolreLia.slnx"))) dir = dir.Parent;
+            return Path.Combine(dir.FullName, relative);
         }
 
         /// <summary>Shows a dialog modally and runs each step on its message loop, one every 300 ms.</summary>

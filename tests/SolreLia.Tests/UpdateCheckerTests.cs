@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace SolreLia.Tests
@@ -12,6 +15,20 @@ namespace SolreLia.Tests
 
             Assert.Equal("9.9.9.9", UpdateChecker.PendingVersion);
             Assert.EndsWith("/downloads/SolreLia_Setup.exe", UpdateChecker.PendingDownloadUrl);
+        }
+
+        [Fact]
+        public void DownloadAndLaunchStartsTheInstallerFromTheFeed()
+        {
+            string runs = Path.Combine(Path.GetTempPath(), "SolreLia_Update", "installer-runs.txt");
+            File.Delete(runs);
+
+            // In its own domain: the download ends with Application.Exit.
+            StandIn.InNewDomain(() => UpdateChecker.DownloadAndLaunchAsync(
+                Environment.GetEnvironmentVariable("SOLRELIA_UPDATES_URL") + "/downloads/SolreLia_Setup.exe", "9.9.9.9").Wait());
+
+            for (int i = 0; i < 100 && !File.Exists(runs); i++) Thread.Sleep(100);
+            Assert.Contains("version 9.9.9.9, switches: (none)", File.ReadAllText(runs));
         }
     }
 }
