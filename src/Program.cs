@@ -37,8 +37,8 @@ namespace SolreLia
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                // Disposed when the loop ends, as .NET's own message loop does; Mono's does not,
-                // and an undisposed tray icon then hangs its shutdown.
+                // Disposed when the loop ends (also after Application.Exit), so the tray icon is
+                // removed; under Mono an undisposed tray icon hangs the shutdown.
                 using (var context = new TrayApplicationContext())
                     Application.Run(context);
             }

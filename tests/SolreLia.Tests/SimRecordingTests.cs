@@ -35,13 +35,16 @@ namespace SolreLia.Tests
             foreach (var d in Enumerable.Reverse(_cleanup)) d.Dispose();
         }
 
-        private SimRecordingService Record(ISimAdapter adapter, ISim sim)
+        /// <summary>Records while the stand-in plays the input; the sim's channel is open before the adapter starts.</summary>
+        private SimRecordingService Play(ISimAdapter adapter, ISim sim, SimInput input)
         {
             var recorder = new SimRecordingService(adapter, _config);
             _cleanup.Add(sim);
             _cleanup.Add(adapter);
             _cleanup.Add(recorder);
+            sim.Begin(input.Session);
             recorder.Start();
+            Player.Play(sim, input);
             return recorder;
         }
 
@@ -72,59 +75,46 @@ namespace SolreLia.Tests
         [Fact]
         public void AssettoCorsa()
         {
-            var sim = new AcSim();
-            Record(new Adapters.AssettaCorsa.AccAdapter(), sim);
-            Player.Play(sim, SimInput.Load(SampleFile));
+            Play(new Adapters.AssettaCorsa.AccAdapter(), new AcSim(), SimInput.Load(SampleFile));
             AssertSampleRecorded(UploadedSession("Assetto Corsa"), "Road America", "Practice", "Assetto Corsa");
         }
 
         [Fact]
         public void F1()
         {
-            var sim = new F1Sim();
-            Record(new Adapters.F1.F1Adapter(), sim);
-            Player.Play(sim, SimInput.Load(SampleFile));
+            Play(new Adapters.F1.F1Adapter(), new F1Sim(), SimInput.Load(SampleFile));
             AssertSampleRecorded(UploadedSession("F1"), "Silverstone", "Race", "F1");
         }
 
         [Fact]
         public void LeMansUltimate()
         {
-            var sim = new LmuSim();
-            var input = SimInput.Load(SampleFile);
-            sim.Begin(input.Session);
-            Record(new Adapters.LMU.LmuAdapter(), sim);
-            Player.Play(sim, input);
+            Play(new Adapters.LMU.LmuAdapter(), new LmuSim(), SimInput.Load(SampleFile));
             AssertSampleRecorded(UploadedSession("LMU"), "Road America", "Race", "LMU");
         }
 
         [Fact]
         public void IRacing()
         {
-            var sim = new IracingSim();
-            Record(new Adapters.iRacing.IracingAdapter(), sim);
-            Player.Play(sim, SimInput.Load(SampleFile));
+            Play(new Adapters.iRacing.IracingAdapter(), new IracingSim(), SimInput.Load(SampleFile));
             AssertSampleRecorded(UploadedSession("iRacing"), "Road America", "Race", "iRacing");
         }
 
         [Fact]
         public void ForzaTrackComesFromClassification()
         {
-            var sim = new ForzaSim();
-            Record(new Adapters.Forza.ForzaAdapter(), sim);
-            Player.Play(sim, SimInput.Load(SampleFile));
+            Play(new Adapters.Forza.ForzaAdapter(), new ForzaSim(), SimInput.Load(SampleFile));
             AssertSampleRecorded(UploadedSession("Forza"), "Road America", "Race", "Forza");
         }
 
         [Fact]
         public void ForzaFailedClassificationQueuesRawJsonl()
         {
-            var sim = new ForzaSim();
-            var recorder = Record(new Adapters.Forza.ForzaAdapter(), sim);
             string failed = Path.Combine(_config.TelemetryDirectory, "failed");
+            SimRecordingService recorder;
             using (StandIn.Override("tracks.json", "[]"))
             {
-                Player.Play(sim, SimInput.Load(SampleFile));
+                recorder = Play(new Adapters.Forza.ForzaAdapter(), new ForzaSim(), SimInput.Load(SampleFile));
                 for (int i = 0; i < 100 && Directory.GetFiles(failed, "*.sessionmeta").Length == 0; i++) Thread.Sleep(100);
             }
 
@@ -152,14 +142,7 @@ namespace SolreLia.Tests
             return input;
         }
 
-        private SimRecordingService RecordLmu(SimInput input)
-        {
-            var sim = new LmuSim();
-            sim.Begin(input.Session);
-            var recorder = Record(new Adapters.LMU.LmuAdapter(), sim);
-            Player.Play(sim, input);
-            return recorder;
-        }
+        private SimRecordingService RecordLmu(SimInput input) => Play(new Adapters.LMU.LmuAdapter(), new LmuSim(), input);
 
         [Fact]
         public void NoRecordingBelowMinSpeedBelowMinLapOrOffTrack()
