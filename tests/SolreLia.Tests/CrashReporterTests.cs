@@ -16,7 +16,7 @@ namespace SolreLia.Tests
             // As Program.Main does it.
             CrashReporter.Initialize(Environment.GetEnvironmentVariable("SOLRELIA_UPDATES_URL") + "/api/crash-report", "1.0.0.0");
             // A report saved while a drain runs waits for the next one, so let the start-up drain end first.
-            for (int i = 0; i < 100 && Directory.GetFiles(Path.Combine(Reports, "pending"), "*.json").Length > 0; i++) Thread.Sleep(100);
+            StandIn.WaitUntil(() => Directory.GetFiles(Path.Combine(Reports, "pending"), "*.json").Length == 0);
             Thread.Sleep(500);
         }
 
@@ -25,7 +25,7 @@ namespace SolreLia.Tests
 
         private static string[] WaitFor(string dir, string text)
         {
-            for (int i = 0; i < 100 && Holding(dir, text).Length == 0; i++) Thread.Sleep(100);
+            StandIn.WaitUntil(() => Holding(dir, text).Length > 0);
             return Holding(dir, text);
         }
 

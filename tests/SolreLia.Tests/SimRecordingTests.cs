@@ -115,7 +115,7 @@ namespace SolreLia.Tests
             using (StandIn.Override("tracks.json", "[]"))
             {
                 recorder = Play(new Adapters.Forza.ForzaAdapter(), new ForzaSim(), SimInput.Load(SampleFile));
-                for (int i = 0; i < 100 && Directory.GetFiles(failed, "*.sessionmeta").Length == 0; i++) Thread.Sleep(100);
+                StandIn.WaitUntil(() => Directory.GetFiles(failed, "*.sessionmeta").Length > 0);
             }
 
             var jsonl = Assert.Single(Directory.GetFiles(failed, "*.jsonl"));
@@ -165,7 +165,7 @@ namespace SolreLia.Tests
                 ("Race", 2, 40, false)));
 
             string uploaded = Path.Combine(_config.TelemetryDirectory, "uploaded");
-            for (int i = 0; i < 100 && Directory.GetFiles(uploaded, "*.json").Length < 2; i++) Thread.Sleep(100);
+            StandIn.WaitUntil(() => Directory.GetFiles(uploaded, "*.json").Length >= 2);
             var types = Directory.GetFiles(uploaded, "*.json")
                 .Select(f => (string)JObject.Parse(File.ReadAllText(f))["session_type"]).OrderBy(t => t);
             Assert.Equal(new[] { "Practice", "Race" }, types);
@@ -178,7 +178,7 @@ namespace SolreLia.Tests
 
             var recorder = RecordLmu(Segments(("Race", 2, 40, true), ("Race", 2, 40, true), ("Race", 2, 40, false)));
 
-            for (int i = 0; i < 100 && recorder.LastSessionJsonPath == null; i++) Thread.Sleep(100);
+            StandIn.WaitUntil(() => recorder.LastSessionJsonPath != null);
             var video = Assert.Single(Directory.GetFiles(_config.TelemetryDirectory, "*.mp4"));
             Assert.Equal(Path.GetFileNameWithoutExtension(recorder.LastSessionJsonPath), Path.GetFileNameWithoutExtension(video));
             // The stand-in writes this when it ends on the "q" that stopping sends.

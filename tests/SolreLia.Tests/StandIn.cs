@@ -48,6 +48,13 @@ namespace SolreLia.Tests
             finally { AppDomain.Unload(domain); }
         }
 
+        /// <summary>Waits up to ten seconds for done to hold; returns whether it did.</summary>
+        public static bool WaitUntil(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++) System.Threading.Thread.Sleep(100);
+            return done();
+        }
+
         /// <summary>A file of the checkout, e.g. "stubs/bin/ffmpeg".</summary>
         public static string RepoFile(string relative)
         {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace SolreLia.Tests
@@ -27,7 +26,7 @@ namespace SolreLia.Tests
             StandIn.InNewDomain(() => UpdateChecker.DownloadAndLaunchAsync(
                 Environment.GetEnvironmentVariable("SOLRELIA_UPDATES_URL") + "/downloads/SolreLia_Setup.exe", "9.9.9.9").Wait());
 
-            for (int i = 0; i < 100 && !File.Exists(runs); i++) Thread.Sleep(100);
+            StandIn.WaitUntil(() => File.Exists(runs));
             Assert.Contains("version 9.9.9.9, switches: (none)", File.ReadAllText(runs));
         }
     }
