@@ -71,16 +71,20 @@ namespace SolreLia
             DebugLog.Info("SessionUploadQueue initialized");
         }
 
-        public static void MarkUploaded(string jsonFilePath)
+        /// <summary>Returns where the file now is.</summary>
+        public static string MarkUploaded(string jsonFilePath)
         {
-            if (!_initialized) return;
+            if (!_initialized) return jsonFilePath;
             MoveToUploaded(jsonFilePath);
+            return Path.Combine(_uploadedDir, Path.GetFileName(jsonFilePath));
         }
 
-        public static void MarkFailed(string jsonFilePath)
+        /// <summary>Returns where the file now is.</summary>
+        public static string MarkFailed(string jsonFilePath)
         {
-            if (!_initialized) return;
+            if (!_initialized) return jsonFilePath;
             MoveToFailed(jsonFilePath);
+            return Path.Combine(_failedDir, Path.GetFileName(jsonFilePath));
         }
 
         public static void MarkFailedRaw(string jsonlFilePath, TelemetryJsonBuilder.SessionMeta meta)

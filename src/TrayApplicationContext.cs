@@ -200,7 +200,10 @@ namespace SolreLia
             // Cancelling here keeps the old credentials; the cancel button reads "Skip" rather
             // than "Exit", so the app keeps running.
             if (ShowLoginDialog(_config.Email, "Skip"))
+            {
+                _accountItem.Text = AccountMenuLabel();
                 DebugLog.Info("Credentials updated successfully");
+            }
             else
                 DebugLog.Warning("Credential update skipped — uploads will fail until signed in");
         }

@@ -374,7 +374,7 @@ namespace SolreLia.Recording
                 if (success)
                 {
                     DebugLog.Info($"[{_adapter.SimName}] Session uploaded to BelnoRaCloud");
-                    SessionUploadQueue.MarkUploaded(jsonPath);
+                    LastSessionJsonPath = SessionUploadQueue.MarkUploaded(jsonPath);
                     return;
                 }
                 else if (warning)
@@ -394,7 +394,7 @@ namespace SolreLia.Recording
 
             // Reached by every non-success path, including thrown exceptions, so each failed
             // upload is queued for retry.
-            SessionUploadQueue.MarkFailed(jsonPath); // Queue for retry
+            LastSessionJsonPath = SessionUploadQueue.MarkFailed(jsonPath); // Queue for retry
         }
 
         /// <summary>

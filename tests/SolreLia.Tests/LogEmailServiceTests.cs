@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
+using SolreLia.SimStandIn;
 using Xunit;
 
 namespace SolreLia.Tests
@@ -10,28 +11,33 @@ namespace SolreLia.Tests
     public class LogEmailServiceTests
     {
         [Fact]
-        public void SendsOneMessageWithLogAndSessionZipped()
+        public void SendsOneMessageWithLogAndLastUploadedSessionZipped()
         {
             string mail = Path.Combine(StandIn.DataDir, "mail");
             int before = Directory.GetFiles(mail).Length;
-            string session = Path.Combine(Path.GetTempPath(), "Mail_Track_" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(session, "{\"track\":\"Mail Track\"}");
-            DebugLog.Info("line for the mailed log");
-
-            var (ok, message) = LogEmailService.SendLogAsync(session).Result;
-            File.Delete(session);
-
-            Assert.True(ok, message);
-            var sent = Directory.GetFiles(mail).OrderBy(File.GetLastWriteTimeUtc).ToList();
-            Assert.Equal(before + 1, sent.Count);
-            string eml = File.ReadAllText(sent.Last());
-            var b64 = Regex.Match(eml, @"(?is)content-type: application/zip.*?\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)");
-            Assert.True(b64.Success);
-            using (var zip = new ZipArchive(new MemoryStream(Convert.FromBase64String(b64.Groups[1].Value.Replace("\r", "").Replace("\n", "")))))
+            using (var sims = new SimRecordingTests())
             {
-                Assert.Equal(new[] { "debug_log.txt", Path.GetFileName(session) }, zip.Entries.Select(e => e.Name));
-                using (var reader = new StreamReader(zip.GetEntry("debug_log.txt").Open()))
-                    Assert.Contains("line for the mailed log", reader.ReadToEnd());
+                var recorder = sims.Play(new Adapters.AssettaCorsa.AccAdapter(), new AcSim(), SimInput.Load(SimRecordingTests.SampleFile));
+                string uploaded = Path.Combine(new AppConfig().TelemetryDirectory, "uploaded");
+                Assert.True(StandIn.WaitUntil(() => Directory.GetFiles(uploaded, "*.json").Length > 0));
+                string session = recorder.LastSessionJsonPath;
+                DebugLog.Info("line for the mailed log");
+
+                var (ok, message) = LogEmailService.SendLogAsync(session).Result;
+
+                Assert.True(ok, message);
+                var sent = Directory.GetFiles(mail).OrderBy(File.GetLastWriteTimeUtc).ToList();
+                Assert.Equal(before + 1, sent.Count);
+                string eml = File.ReadAllText(sent.Last());
+                Func<string, byte[]> part = type => Convert.FromBase64String(Regex.Match(eml,
+                    @"(?is)content-type: " + type + @".*?\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)").Groups[1].Value.Replace("\r", "").Replace("\n", ""));
+                Assert.Contains("Session JSON: " + Path.GetFileName(session), System.Text.Encoding.UTF8.GetString(part("text/plain")));
+                using (var zip = new ZipArchive(new MemoryStream(part("application/zip"))))
+                {
+                    Assert.Equal(new[] { "debug_log.txt", Path.GetFileName(session) }, zip.Entries.Select(e => e.Name));
+                    using (var reader = new StreamReader(zip.GetEntry("debug_log.txt").Open()))
+                        Assert.Contains("line for the mailed log", reader.ReadToEnd());
+                }
             }
         }
     }

@@ -17,7 +17,7 @@ namespace SolreLia.Tests
     /// </summary>
     public class SimRecordingTests : IDisposable
     {
-        private static readonly string SampleFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-session.json");
+        internal static readonly string SampleFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-session.json");
 
         private readonly DateTime _start = DateTime.UtcNow;
         private readonly AppConfig _config = new AppConfig { Email = "driver@example.com" };
@@ -36,7 +36,7 @@ namespace SolreLia.Tests
         }
 
         /// <summary>Records while the stand-in plays the input; the sim's channel is open before the adapter starts.</summary>
-        private SimRecordingService Play(ISimAdapter adapter, ISim sim, SimInput input)
+        internal SimRecordingService Play(ISimAdapter adapter, ISim sim, SimInput input)
         {
             var recorder = new SimRecordingService(adapter, _config);
             _cleanup.Add(sim);
