@@ -7,7 +7,7 @@ namespace SolreLia.Tests
     public class LoginDialogTests
     {
         [Fact]
-        public void EmptyFieldIsRefusedThenSignInSetsLoginResult()
+        public void EmptyFieldIsRefusedThenSignInSetsLoginResult() => StandIn.OnUiThread(() =>
         {
             using (var dlg = new LoginDialog("", "Exit"))
             {
@@ -26,6 +26,6 @@ namespace SolreLia.Tests
                 Assert.Equal("driver@example.com", dlg.LoginResult.Email);
                 Assert.Equal("letmein", dlg.EnteredPassword);
             }
-        }
+        });
     }
 }

@@ -7,7 +7,7 @@ namespace SolreLia.Tests
     public class SettingsDialogTests
     {
         [Fact]
-        public void RefusesZeroAndStaysOpenThenAcceptsTrimmedNumber()
+        public void RefusesZeroAndStaysOpenThenAcceptsTrimmedNumber() => StandIn.OnUiThread(() =>
         {
             using (var dlg = new SettingsDialog("Minimum lap number to start recording:", 2))
             {
@@ -26,6 +26,6 @@ namespace SolreLia.Tests
                 Assert.Equal(DialogResult.OK, result);
                 Assert.Equal(25, dlg.ResultValue);
             }
-        }
+        });
     }
 }

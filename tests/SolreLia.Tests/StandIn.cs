@@ -63,6 +63,30 @@ namespace SolreLia.Tests
             return Path.Combine(dir.FullName, relative);
         }
 
+        private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = StartUiThread();
+
+        private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
+        {
+            var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+            new System.Threading.Thread(() => { foreach (var run in work.GetConsumingEnumerable()) run(); }) { IsBackground = true }.Start();
+            return work;
+        }
+
+        /// <summary>
+        /// Runs body on one thread kept for every test that makes controls, as the program has one
+        /// UI thread: Mono's WinForms posts each await's continuation to the thread of the first control.
+        /// </summary>
+        public static void OnUiThread(Action body)
+        {
+            Exception error = null;
+            using (var done = new System.Threading.ManualResetEventSlim())
+            {
+                UiWork.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+                done.Wait();
+            }
+            if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
         /// <summary>Shows a dialog modally and runs each step on its message loop, one every 300 ms.</summary>
         public static DialogResult ShowDialog(Form dialog, params Action[] steps)
         {

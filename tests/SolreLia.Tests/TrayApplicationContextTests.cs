@@ -38,7 +38,7 @@ namespace SolreLia.Tests
                 .First(o => (string)o["device_type"] == deviceType);
 
         [Fact]
-        public void SynthItemsUploadASessionForTheirSim()
+        public void SynthItemsUploadASessionForTheirSim() => StandIn.OnUiThread(() =>
         {
             var config = new AppConfig { Email = "driver@example.com", Password = "letmein", DisplayName = "Test Driver" };
             config.Save();
@@ -67,6 +67,6 @@ namespace SolreLia.Tests
                 menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Shutdown SolreLia").PerformClick();
                 File.Delete(config.ConfigFilePath);
             }
-        }
+        });
     }
 }
