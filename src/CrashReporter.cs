@@ -237,7 +237,7 @@ namespace SolreLia
                             break;
                         }
                     }
-                    catch (HttpRequestException)
+                    catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
                     {
                         int retries = IncrementRetryCount(file);
                         if (retries >= 3) MoveToFailed(file);

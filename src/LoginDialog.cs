@@ -33,8 +33,9 @@ namespace SolreLia
             try
             {
                 var assembly = Assembly.GetExecutingAssembly();
-                using (var stream = assembly.GetManifestResourceStream("SolreLia.belnora_logo.png"))
-                    if (stream != null) logoPic.Image = new Bitmap(stream);
+                // Not disposed: the bitmap reads from its stream for as long as it lives.
+                var stream = assembly.GetManifestResourceStream("SolreLia.belnora_logo.png");
+                if (stream != null) logoPic.Image = new Bitmap(stream);
             }
             catch (Exception ex)
             {

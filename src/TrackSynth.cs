@@ -137,7 +137,7 @@ namespace SolreLia
             // The display name is preferred, and Email is used when it is null or empty.
             meta.DriverName    = string.IsNullOrEmpty(config.DisplayName) ? config.Email : config.DisplayName;
             meta.DriverEmail   = config.Email;
-            meta.StartTimeUtc  = DateTime.UtcNow;
+            meta.StartTimeUtc  = snapshots[0].Timestamp;
             meta.SourceFile    = srcName;
 
             WriteJsonl(snapshots, srcPath);

@@ -48,10 +48,11 @@ namespace SolreLia
                 {
                     // With no stored email the user must sign in or quit; the cancel button reads
                     // "Exit" and cancelling ends startup before any adapter or tray icon is
-                    // created.
+                    // created. The message loop has not started yet, so it is ended at its first
+                    // idle.
                     if (!ShowLoginDialog("", "Exit"))
                     {
-                        Application.Exit();
+                        Application.Idle += (s, e) => ExitThread();
                         return;
                     }
                 }
@@ -614,7 +615,14 @@ namespace SolreLia
                 _updateItem.Enabled = false;
                 // The true flag starts a silent install; if control returns, the item falls back
                 // to the manual "Update Available" state.
-                await UpdateChecker.DownloadAndLaunchAsync(downloadUrl, version, true);
+                try
+                {
+                    await UpdateChecker.DownloadAndLaunchAsync(downloadUrl, version, true);
+                }
+                catch (Exception ex)
+                {
+                    DebugLog.Exception("OnUpdateAvailable (download)", ex);
+                }
                 _updateItem.Text = "Update Available";
                 _updateItem.Enabled = true;
                 StartIconFlash();

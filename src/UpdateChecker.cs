@@ -14,6 +14,7 @@ namespace SolreLia
     {
         private const string VersionUrl = "https://updates.example/api/version/solrelia.json";
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        private static readonly HttpClient _downloadHttp = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
         private const int CheckIntervalMs = 300_000; // 5 minutes
 
         private static System.Threading.Timer _timer;
@@ -102,7 +103,7 @@ namespace SolreLia
                 string tempDir  = Path.Combine(Path.GetTempPath(), "SolreLia_Update");
                 Directory.CreateDirectory(tempDir);
                 string filePath = Path.Combine(tempDir, $"SolreLia_Setup_{version}.exe");
-                byte[] bytes    = await _http.GetByteArrayAsync(url);
+                byte[] bytes    = await _downloadHttp.GetByteArrayAsync(url);
                 File.WriteAllBytes(filePath, bytes);
                 DebugLog.Info($"Update downloaded: {filePath} ({bytes.Length:N0} bytes)");
 
@@ -129,6 +130,7 @@ namespace SolreLia
             catch (Exception ex)
             {
                 DebugLog.Error($"Update download failed: {ex.Message}");
+                throw;
             }
         }
     }

@@ -102,9 +102,10 @@ namespace SolreLia.Recording
         /// </summary>
         public void Stop()
         {
-            // Called without taking _recordingLock, unlike the event handlers, so a frame arriving
-            // during Stop can race with this close.
-            CloseCurrentFile();
+            lock (_recordingLock)
+            {
+                CloseCurrentFile();
+            }
             _adapter.Stop();
         }
 

@@ -101,7 +101,7 @@ namespace SolreLia.SimStandIn
             return "---\nWeekendInfo:\n" +
                    $" TrackName: {_session.Track.ToLowerInvariant().Replace(' ', '_')}\n" +
                    $" TrackDisplayName: {_session.Track}\n" +
-                   (string.IsNullOrEmpty(_session.TrackConfig) ? "" : $" TrackConfigName: {_session.TrackConfig}\n") +
+                   $" TrackConfigName: {_session.TrackConfig}\n" +
                    " TrackLatitude: 42.336 m\n TrackLongitude: -76.927 m\n" +
                    " TrackWeatherType: Constant\n" +
                    $" TrackSkies: {_session.Skies}\n" +

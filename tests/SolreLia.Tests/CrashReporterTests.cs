@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -11,10 +13,12 @@ namespace SolreLia.Tests
         private static readonly string Reports = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SolreLia", "crash_reports");
 
+        private static readonly string ServerUrl = Environment.GetEnvironmentVariable("SOLRELIA_UPDATES_URL") + "/api/crash-report";
+
         static CrashReporterTests()
         {
             // As Program.Main does it.
-            CrashReporter.Initialize(Environment.GetEnvironmentVariable("SOLRELIA_UPDATES_URL") + "/api/crash-report", "1.0.0.0");
+            CrashReporter.Initialize(ServerUrl, "1.0.0.0");
             // A report saved while a drain runs waits for the next one, so let the start-up drain end first.
             StandIn.WaitUntil(() => Directory.GetFiles(Path.Combine(Reports, "pending"), "*.json").Length == 0);
             Thread.Sleep(500);
@@ -52,6 +56,32 @@ namespace SolreLia.Tests
             Assert.Single(WaitFor(Path.Combine(StandIn.DataDir, "crash-reports"), marker));
             Thread.Sleep(500);
             Assert.Single(Holding(Path.Combine(StandIn.DataDir, "crash-reports"), marker));
+        }
+
+        [Fact]
+        public void ReportThatTimesOutStaysPendingAndIsSentLater()
+        {
+            string marker = "slow-" + Guid.NewGuid().ToString("N");
+            string pending = Path.Combine(Reports, "pending");
+            // Takes connections and never answers.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                CrashReporter.Initialize("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port, "1.0.0.0");
+                Thread.Sleep(500);
+                CrashReporter.Submit(new InvalidOperationException(marker), "test");
+
+                // The client gives up after 30 s; the report then waits with one retry counted.
+                Thread.Sleep(TimeSpan.FromSeconds(30));
+                Assert.True(StandIn.WaitUntil(() => File.Exists(Holding(pending, marker).Single() + ".meta")));
+            }
+            finally
+            {
+                silent.Stop();
+                CrashReporter.Initialize(ServerUrl, "1.0.0.0");
+            }
+            Assert.Single(WaitFor(Path.Combine(StandIn.DataDir, "crash-reports"), marker));
         }
     }
 }

@@ -94,17 +94,23 @@ namespace SolreLia.Tests
         }
 
         [Fact]
-        public void IRacing()
+        public void IRacingWithEmptyLayoutAndClass()
         {
-            Play(new Adapters.iRacing.IracingAdapter(), new IracingSim(), SimInput.Load(SampleFile));
-            AssertSampleRecorded(UploadedSession("iRacing"), "Road America", "Race", "iRacing");
+            var input = SimInput.Load(SampleFile);
+            input.Session.CarClass = "";
+            Play(new Adapters.iRacing.IracingAdapter(), new IracingSim(), input);
+            var session = UploadedSession("iRacing");
+            AssertSampleRecorded(session, "Road America", "Race", "iRacing");
+            Assert.Equal("", (string)session["car"]["class"]);
         }
 
         [Fact]
         public void ForzaTrackComesFromClassification()
         {
             Play(new Adapters.Forza.ForzaAdapter(), new ForzaSim(), SimInput.Load(SampleFile));
-            AssertSampleRecorded(UploadedSession("Forza"), "Road America", "Race", "Forza");
+            var session = UploadedSession("Forza");
+            AssertSampleRecorded(session, "Road America", "Race", "Forza");
+            Assert.Equal("Forza Car 1234", (string)session["car"]["name"]);
         }
 
         [Fact]

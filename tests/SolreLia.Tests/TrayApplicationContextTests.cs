@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -54,6 +55,9 @@ namespace SolreLia.Tests
                 var lmu = NewestSession("LMU");
                 Assert.Equal("Sebring", (string)lmu["track"]);
                 Assert.Equal(new[] { 2, 3, 4 }, lmu["samples"].Select(s => (int)s["lap"]).Distinct());
+                // The synthetic laps end now, so the session started at least three short laps ago.
+                Assert.True(DateTime.ParseExact((string)lmu["start_time"], "yyyyMMdd-HHmmss", CultureInfo.InvariantCulture,
+                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal) < DateTime.UtcNow.AddSeconds(-250));
 
                 ClickAndCloseMessage(synth.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "iRacing (unknown track)"));
                 var unknown = NewestSession("iRacing");

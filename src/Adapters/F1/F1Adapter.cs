@@ -209,13 +209,16 @@ namespace SolreLia.Adapters.F1
                 trackName = $"F1 Track {session.TrackId}";
             _ctx.TrackName = trackName;
 
-            // Track coordinates (if known)
+            // Track coordinates (0 when unknown)
             if (F1Lookups.TrackCoords.TryGetValue(session.TrackId, out var coords))
             {
-                // Track coordinates are only overwritten when known, so an unknown track keeps the
-                // previous track's lat/lon.
                 _ctx.TrackLat = coords[0];
                 _ctx.TrackLon = coords[1];
+            }
+            else
+            {
+                _ctx.TrackLat = 0;
+                _ctx.TrackLon = 0;
             }
 
             _ctx.SessionType = F1Lookups.SessionTypeName(session.SessionType);

@@ -53,11 +53,7 @@ namespace SolreLia.Adapters.Forza
         public static float Yaw(byte[] packet) => GetSingle(packet, 56);
         public static float Pitch(byte[] packet) => GetSingle(packet, 60);
         public static float Roll(byte[] packet) => GetSingle(packet, 64);
-        /// <summary>
-        /// Only the low byte at this offset is read, so car ordinals above 255 are not represented
-        /// here.
-        /// </summary>
-        public static uint CarOrdinal(byte[] packet) => GetByte(packet, 212);
+        public static uint CarOrdinal(byte[] packet) => GetUInt32(packet, 212);
         public static float EngineMaxRpm(byte[] packet) => GetSingle(packet, 8);
 
         /// <summary>
@@ -98,6 +94,12 @@ namespace SolreLia.Adapters.Forza
         {
             EnsureBytes(bytes, index, 2);
             return BitConverter.ToUInt16(bytes, index);
+        }
+
+        private static uint GetUInt32(byte[] bytes, int index)
+        {
+            EnsureBytes(bytes, index, 4);
+            return BitConverter.ToUInt32(bytes, index);
         }
 
         private static byte GetByte(byte[] bytes, int index)

@@ -86,15 +86,15 @@ namespace SolreLia.Adapters.LMU
                     _wasConnected = true;
                     Connected?.Invoke();
 
+                    // This seeds the track, session and track length before the first telemetry
+                    // poll. If either buffer reads null, the keys stay as they were and the first
+                    // telemetry poll fills them in.
+                    ReadSessionInfo();
+
                     // Any earlier telemetry timer is disposed before a new one starts, so only one
                     // 100ms poll runs at a time.
                     _telemetryTimer?.Dispose();
                     _telemetryTimer = new Timer(OnTelemetryPoll, null, 0, 100);
-
-                    // This seeds the track, session and track length right away. If either buffer
-                    // reads null, the keys stay as they were and the first telemetry poll fills
-                    // them in.
-                    ReadSessionInfo();
                 }
                 else if (!connected && _wasConnected)
                 {

@@ -257,7 +257,7 @@ namespace SolreLia.Adapters.iRacing
         {
             // Multiline match on the first "key: value" line anywhere in the YAML, at any indent;
             // a key repeated in several sections yields its first occurrence.
-            var pattern = @"(?m)^\s*" + Regex.Escape(key) + @":\s*(.+)$";
+            var pattern = @"(?m)^\s*" + Regex.Escape(key) + @":[ \t]*(.+)$";
             var m = Regex.Match(yaml, pattern);
             return m.Success ? m.Groups[1].Value.Trim() : null;
         }
@@ -284,7 +284,7 @@ namespace SolreLia.Adapters.iRacing
             // one, so a later session's SessionType is not picked up.
             var section = nextSession.Success ? yaml.Substring(afterPos, m.Length + nextSession.Index) : yaml.Substring(afterPos);
 
-            var stm = Regex.Match(section, @"(?m)^\s*SessionType:\s*(.+)$");
+            var stm = Regex.Match(section, @"(?m)^\s*SessionType:[ \t]*(.+)$");
             return stm.Success ? stm.Groups[1].Value.Trim() : null;
         }
 
@@ -300,7 +300,7 @@ namespace SolreLia.Adapters.iRacing
             var nextDriver = Regex.Match(yaml.Substring(afterPos + m.Length), @"(?m)^\s*-\s*CarIdx:");
             var section = nextDriver.Success ? yaml.Substring(afterPos, m.Length + nextDriver.Index) : yaml.Substring(afterPos);
 
-            var fm = Regex.Match(section, @"(?m)^\s*" + Regex.Escape(field) + @":\s*(.+)$");
+            var fm = Regex.Match(section, @"(?m)^\s*" + Regex.Escape(field) + @":[ \t]*(.+)$");
             return fm.Success ? fm.Groups[1].Value.Trim() : null;
         }
 
