@@ -237,9 +237,8 @@ namespace SolreLia
             // Lateral load shrinks toward 0 as speed nears 178 mph. Above that speed only the ±0.1
             // g noise remains.
             float sens = Math.Max(0f, 1f - speedMph / 178f);
-            float phase = (float)Math.Sin(pct * 2 * Math.PI * 5.5) * sens * 3.8f
-                        + (float)(rng.NextDouble() * 0.2 - 0.1);
-            return phase;
+            return (float)Math.Sin(pct * 2 * Math.PI * 5.5) * sens * 3.8f
+                 + (float)(rng.NextDouble() * 0.2 - 0.1);
         }
 
         private static float GetLongAccelG(float pct, Random rng)

@@ -494,21 +494,21 @@ namespace SolreLia
 
             try
             {
-                var (success, failed) = await SessionUploadQueue.ResendAllAsync();
+                var (sent, failed) = await SessionUploadQueue.ResendAllAsync();
                 string message;
                 // For example 3 succeeded and 1 failed gives "Uploaded 3 session(s), 1 failed."
                 // with a warning icon; only an all-success result gets the information icon.
-                if (success > 0 && failed == 0)
-                    message = $"Successfully uploaded {success} session(s).";
-                else if (success > 0)
-                    message = $"Uploaded {success} session(s), {failed} failed.";
+                if (sent > 0 && failed == 0)
+                    message = $"Successfully uploaded {sent} session(s).";
+                else if (sent > 0)
+                    message = $"Uploaded {sent} session(s), {failed} failed.";
                 else if (failed > 0)
                     message = $"All {failed} session(s) failed to upload.";
                 else
                     message = "No pending files to resend.";
 
                 MessageBox.Show(message, "Resend Pending Data",
-                    MessageBoxButtons.OK, (success > 0 && failed == 0)
+                    MessageBoxButtons.OK, (sent > 0 && failed == 0)
                         ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
             }
             catch (Exception ex)
@@ -525,7 +525,7 @@ namespace SolreLia
             }
         }
 
-        private async void OnGenerateSynth(Func<Task<(bool Ok, string Msg, bool PersonalBest)>> generate)
+        private async void OnGenerateSynth(Func<Task<(bool Ok, string Msg, bool ReAuth)>> generate)
         {
             DebugLog.Info("User requested a synth session");
             try

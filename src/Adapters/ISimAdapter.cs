@@ -31,10 +31,10 @@ namespace SolreLia.Adapters
         void Stop();
 
         /// <summary>Generate a synthesized session as if driving this sim's synth track.</summary>
-        Task<(bool Ok, string Msg, bool PersonalBest)> GenerateSynthSessionAsync(AppConfig config);
+        Task<(bool Ok, string Msg, bool ReAuth)> GenerateSynthSessionAsync(AppConfig config);
 
         /// <summary>Generate a UNKNOWN synth session (scrambled track name + 99.9999 coords).</summary>
-        Task<(bool Ok, string Msg, bool PersonalBest)> GenerateUnknownSynthSessionAsync(AppConfig config);
+        Task<(bool Ok, string Msg, bool ReAuth)> GenerateUnknownSynthSessionAsync(AppConfig config);
 
         /// <summary>Fired for each telemetry frame captured from the sim.</summary>
         event Action<TelemetrySnapshot> TelemetryReceived;

@@ -369,7 +369,7 @@ namespace SolreLia.Recording
             try
             {
                 // The fourth value of the result is discarded.
-                var (success, error, warning, _) =
+                var (success, error, requiresReAuth, _) =
                     await BelnoRaWebApi.UploadSessionAsync(jsonPath);
 
                 if (success)
@@ -378,7 +378,7 @@ namespace SolreLia.Recording
                     LastSessionJsonPath = SessionUploadQueue.MarkUploaded(jsonPath);
                     return;
                 }
-                else if (warning)
+                else if (requiresReAuth)
                 {
                     DebugLog.Error($"[{_adapter.SimName}] Session upload auth failed - " +
                         "please update credentials via the Account menu");

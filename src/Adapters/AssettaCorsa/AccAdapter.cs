@@ -232,7 +232,7 @@ namespace SolreLia.Adapters.AssettaCorsa
 
         // --- Synthesized session generation ---
 
-        public async Task<(bool Ok, string Msg, bool PersonalBest)> GenerateSynthSessionAsync(AppConfig config)
+        public async Task<(bool Ok, string Msg, bool ReAuth)> GenerateSynthSessionAsync(AppConfig config)
         {
             DebugLog.Info($"[{SimName}] Generating synthesized session for {SynthTrackName}...");
             try
@@ -261,7 +261,7 @@ namespace SolreLia.Adapters.AssettaCorsa
         /// Same laps as the normal synthetic session, but with a scrambled name and 0/0
         /// coordinates.
         /// </summary>
-        public async Task<(bool Ok, string Msg, bool PersonalBest)> GenerateUnknownSynthSessionAsync(AppConfig config)
+        public async Task<(bool Ok, string Msg, bool ReAuth)> GenerateUnknownSynthSessionAsync(AppConfig config)
         {
             DebugLog.Info($"[{SimName}] Generating UNKNOWN synth session...");
             try

@@ -339,7 +339,7 @@ namespace SolreLia.Adapters.F1
 
         // --- Synthesized session generation ---
 
-        public async Task<(bool Ok, string Msg, bool PersonalBest)> GenerateSynthSessionAsync(AppConfig config)
+        public async Task<(bool Ok, string Msg, bool ReAuth)> GenerateSynthSessionAsync(AppConfig config)
         {
             DebugLog.Info($"[{SimName}] Generating synthesized session for {SynthTrackName}...");
             try
@@ -368,7 +368,7 @@ namespace SolreLia.Adapters.F1
         /// Same synthetic laps as above, but uploaded with a scrambled track name and coordinates
         /// of 99.9999, so the track does not match a known one.
         /// </summary>
-        public async Task<(bool Ok, string Msg, bool PersonalBest)> GenerateUnknownSynthSessionAsync(AppConfig config)
+        public async Task<(bool Ok, string Msg, bool ReAuth)> GenerateUnknownSynthSessionAsync(AppConfig config)
         {
             DebugLog.Info($"[{SimName}] Generating UNKNOWN synth session...");
             try

@@ -260,7 +260,7 @@ namespace SolreLia.Adapters.Forza
         /// The synthetic session uses the adapter's fixed track metadata. A null lat or lon is sent
         /// as 0.
         /// </summary>
-        public async Task<(bool Ok, string Msg, bool PersonalBest)> GenerateSynthSessionAsync(AppConfig config)
+        public async Task<(bool Ok, string Msg, bool ReAuth)> GenerateSynthSessionAsync(AppConfig config)
         {
             DebugLog.Info($"[{SimName}] Generating synthesized session for {SynthTrackName}...");
             try
@@ -289,7 +289,7 @@ namespace SolreLia.Adapters.Forza
         /// Same as the synthetic session, but with a scrambled track name and zeroed coordinates,
         /// so the upload cannot be matched to a known track.
         /// </summary>
-        public async Task<(bool Ok, string Msg, bool PersonalBest)> GenerateUnknownSynthSessionAsync(AppConfig config)
+        public async Task<(bool Ok, string Msg, bool ReAuth)> GenerateUnknownSynthSessionAsync(AppConfig config)
         {
             DebugLog.Info($"[{SimName}] Generating UNKNOWN synth session...");
             try

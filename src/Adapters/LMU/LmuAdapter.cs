@@ -482,7 +482,7 @@ namespace SolreLia.Adapters.LMU
         // Synth Session
         // ============================================================
 
-        public async Task<(bool Ok, string Msg, bool PersonalBest)> GenerateSynthSessionAsync(AppConfig config)
+        public async Task<(bool Ok, string Msg, bool ReAuth)> GenerateSynthSessionAsync(AppConfig config)
         {
             DebugLog.Info($"[{SimName}] Generating synthesized session for {SynthTrackName}...");
             try
@@ -505,13 +505,13 @@ namespace SolreLia.Adapters.LMU
             catch (Exception ex)
             {
                 DebugLog.Exception($"[{SimName}] GenerateSynthSession", ex);
-                // Failures are returned as a result tuple with usedFallback false rather than
+                // Failures are returned as a result tuple with ReAuth false rather than
                 // thrown to the caller.
                 return (false, "Error: " + ex.Message, false);
             }
         }
 
-        public async Task<(bool Ok, string Msg, bool PersonalBest)> GenerateUnknownSynthSessionAsync(AppConfig config)
+        public async Task<(bool Ok, string Msg, bool ReAuth)> GenerateUnknownSynthSessionAsync(AppConfig config)
         {
             DebugLog.Info($"[{SimName}] Generating UNKNOWN synth session...");
             try

@@ -306,7 +306,7 @@ namespace SolreLia.Adapters.iRacing
 
         // ── Synth session ──
 
-        public async Task<(bool Ok, string Msg, bool PersonalBest)> GenerateSynthSessionAsync(AppConfig config)
+        public async Task<(bool Ok, string Msg, bool ReAuth)> GenerateSynthSessionAsync(AppConfig config)
         {
             DebugLog.Info("[" + SimName + "] Generating synthesized session for " + SynthTrackName + "...");
             try
@@ -331,7 +331,7 @@ namespace SolreLia.Adapters.iRacing
             }
         }
 
-        public async Task<(bool Ok, string Msg, bool PersonalBest)> GenerateUnknownSynthSessionAsync(AppConfig config)
+        public async Task<(bool Ok, string Msg, bool ReAuth)> GenerateUnknownSynthSessionAsync(AppConfig config)
         {
             DebugLog.Info("[" + SimName + "] Generating UNKNOWN synth session...");
             try
