@@ -15,7 +15,7 @@ namespace SolreLia
     {
         private static readonly HttpClient _http = new HttpClient
         {
-            BaseAddress = new Uri(Environment.GetEnvironmentVariable("SOLRELIA_API_URL") ?? "https://sessions-api.example"),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("SOLRELIA_API_URL") ?? BaseUrl),
             Timeout     = TimeSpan.FromSeconds(60)
         };
 

@@ -231,7 +231,7 @@ namespace SolreLia
                             int retries = IncrementRetryCount(file);
                             // Third failed attempt (count stored in the .meta sidecar) moves the
                             // report to failed and it is not retried.
-                            if (retries >= 3) MoveToFailed(file);
+                            if (retries >= AppConstants.MaxUploadRetries) MoveToFailed(file);
                             // Stops the whole drain on the first server rejection; later files
                             // wait for the next drain so order is kept.
                             break;
@@ -240,7 +240,7 @@ namespace SolreLia
                     catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
                     {
                         int retries = IncrementRetryCount(file);
-                        if (retries >= 3) MoveToFailed(file);
+                        if (retries >= AppConstants.MaxUploadRetries) MoveToFailed(file);
                         break;
                     }
                     catch (Exception)

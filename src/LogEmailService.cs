@@ -106,7 +106,7 @@ namespace SolreLia
                    $"Date: {DateTime.Now:yyyy-MM-dd}\n" +
                    $"Time: {DateTime.Now:HH:mm:ss}\n\n" +
                    $"Zip contents:\n" +
-                   $"  debug_log.txt  — last {1000} log entries\n" +
+                   $"  debug_log.txt  — last {DebugLog.MaxEntries} log entries\n" +
                    $"  {sessionNote}\n\n" +
                    $"---\n" +
                    $"Sent from SolreLia";

@@ -19,23 +19,23 @@ namespace SolreLia
         /// <summary>Generates 3 laps of synthetic telemetry snapshots.</summary>
         internal static List<TelemetrySnapshot> GenerateSnapshots()
         {
-            var snaps = new List<TelemetrySnapshot>(3000);
+            var snaps = new List<TelemetrySnapshot>(LapsToGen * PointsPerLap);
             // The fixed seed makes every run produce the same values. Only the timestamps change,
             // since they are anchored to the current time.
             var rng   = new Random(42);
 
-            var lapVar = new float[3];
-            for (int i = 0; i < 3; i++) lapVar[i] = 0.9f + (float)(rng.NextDouble() * 0.2);
+            var lapVar = new float[LapsToGen];
+            for (int i = 0; i < LapsToGen; i++) lapVar[i] = 0.9f + (float)(rng.NextDouble() * 0.2);
 
-            var lapStart = new float[3];
+            var lapStart = new float[LapsToGen];
             // Each lap starts where the previous one ended. With lapVar 1.0 and 0.95, the laps
             // start at 0, 100 and 195 s.
-            for (int i = 0; i < 3; i++) lapStart[i] = i == 0 ? 0f : lapStart[i - 1] + LapTimeSec * lapVar[i - 1];
-            float totalSessionSec = lapStart[2] + LapTimeSec * lapVar[2];
+            for (int i = 0; i < LapsToGen; i++) lapStart[i] = i == 0 ? 0f : lapStart[i - 1] + LapTimeSec * lapVar[i - 1];
+            float totalSessionSec = lapStart[LapsToGen - 1] + LapTimeSec * lapVar[LapsToGen - 1];
             // The start is backdated so the final sample lands close to now.
             var   sessionStart    = DateTime.UtcNow.AddSeconds(-totalSessionSec);
 
-            for (int lapIdx = 0; lapIdx < 3; lapIdx++)
+            for (int lapIdx = 0; lapIdx < LapsToGen; lapIdx++)
             {
                 // Lap numbers start at 2, so the three laps are numbered 2, 3 and 4. The fuel
                 // formula below counts from lap 2.

@@ -174,7 +174,7 @@ namespace SolreLia.Adapters.LMU
                 int telemCount = telem.mNumVehicles;
 
                 // Sanity check: an out-of-range count indicates a struct layout mismatch.
-                if (scoringCount < 0 || scoringCount > 128)
+                if (scoringCount < 0 || scoringCount > Rf2Constants.MaxMappedVehicles)
                 {
                     // This shares the player-not-found flag, so only the first of these two
                     // warnings is logged until the player is found again.
@@ -185,7 +185,7 @@ namespace SolreLia.Adapters.LMU
                     }
                     return;
                 }
-                if (telemCount < 0 || telemCount > 128)
+                if (telemCount < 0 || telemCount > Rf2Constants.MaxMappedVehicles)
                 {
                     if (!_playerTelemNotFoundLogged)
                     {

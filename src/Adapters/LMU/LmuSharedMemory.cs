@@ -29,14 +29,14 @@ namespace SolreLia.Adapters.LMU
                 // OpenExisting only attaches; it throws FileNotFoundException while the game or
                 // its shared-memory plugin is not running, which is treated as a quiet "not yet".
                 _telemetryMmf = MemoryMappedFile.OpenExisting(
-                    "$rFactor2SMMP_Telemetry$",
+                    Rf2Constants.TelemetryBufferName,
                     MemoryMappedFileRights.Read);
                 // A size of 0 maps the whole section, whatever its size.
                 _telemetryView = _telemetryMmf.CreateViewAccessor(
                     0, 0, MemoryMappedFileAccess.Read);
 
                 _scoringMmf = MemoryMappedFile.OpenExisting(
-                    "$rFactor2SMMP_Scoring$",
+                    Rf2Constants.ScoringBufferName,
                     MemoryMappedFileRights.Read);
                 _scoringView = _scoringMmf.CreateViewAccessor(
                     0, 0, MemoryMappedFileAccess.Read);
