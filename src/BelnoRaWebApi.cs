@@ -341,13 +341,13 @@ namespace SolreLia
                 {
                     // Rounding keeps the request small. Times go to 0.1 s, positions and distance
                     // to 1 mm, speed to 0.01 m/s.
-                    t          = Math.Round((double)s.SessionTime, 1),
+                    t          = Math.Round(s.SessionTime, 1),
                     lap        = s.Lap,
-                    x          = Math.Round((double)s.PositionX.Value, 3),
-                    y          = Math.Round((double)s.PositionY.Value, 3),
-                    z          = Math.Round((double)s.PositionZ.Value, 3),
-                    speedMps   = Math.Round((double)s.SpeedMps, 2),
-                    distance   = Math.Round((double)s.Distance.Value, 3),
+                    x          = Math.Round(s.PositionX.Value, 3),
+                    y          = Math.Round(s.PositionY.Value, 3),
+                    z          = Math.Round(s.PositionZ.Value, 3),
+                    speedMps   = Math.Round(s.SpeedMps, 2),
+                    distance   = Math.Round(s.Distance.Value, 3),
                     carOrdinal = s.CarOrdinal
                 })
                 .ToList();

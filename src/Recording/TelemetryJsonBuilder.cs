@@ -210,7 +210,6 @@ namespace SolreLia.Recording
             const double radToDeg        = 57.2957795;
             const double cToF            = 1.8;
 
-            int    lap        = s.Lap;
             double t          = Math.Round(s.SessionTime, 1);
             // A missing latitude or longitude is written as 0.0, not left out like the other
             // nullable fields.
@@ -219,7 +218,6 @@ namespace SolreLia.Recording
             double speed      = Math.Round(s.SpeedMph, 1);
             double latAcc     = Math.Round(s.LatAccel  / standardGravity, 3);
             double lonAcc     = Math.Round(s.LongAccel / standardGravity, 3);
-            int    lapTime    = lapMs;
             // These fields are always written as 0.
             int    deltaToSB  = 0;
             int    deltaToPB  = 0;
@@ -228,7 +226,6 @@ namespace SolreLia.Recording
             int    lapsRemain = 0;
             // Truncated toward zero, not rounded: 6999.9 gives 6999.
             int    rpm        = (int)s.RPM;
-            int    gear       = s.Gear;
             double throttle  = Math.Round(s.Throttle * 100.0, 1);
             double brake     = Math.Round(s.Brake * 100.0, 1);
             double clutch    = Math.Round(s.Clutch * 100.0, 1);
@@ -267,25 +264,24 @@ namespace SolreLia.Recording
             double? positionY           = s.PositionY is float vpy ? (double?)Math.Round(vpy, 3) : null;
             double? positionZ           = s.PositionZ is float vpz ? (double?)Math.Round(vpz, 3) : null;
             double? distance            = s.Distance  is float vds ? (double?)Math.Round(vds, 3) : null;
-            int?    carOrdinal          = s.CarOrdinal;
 
             return new
             {
-                lap                   = lap,
+                lap                   = s.Lap,
                 time                  = t,
                 lat                   = lat,
                 lon                   = lon,
                 speed_mph             = speed,
                 lat_acc               = latAcc,
                 lon_acc               = lonAcc,
-                lap_time              = lapTime,
+                lap_time              = lapMs,
                 delta_to_session_best = deltaToSB,
                 delta_to_personal_best = deltaToPB,
                 session_position      = sessionPos,
                 lap_number            = lapNum,
                 laps_remaining        = lapsRemain,
                 rpm                   = rpm,
-                gear                  = gear,
+                gear                  = s.Gear,
                 throttle              = throttle,
                 brake                 = brake,
                 clutch                = clutch,
@@ -318,7 +314,7 @@ namespace SolreLia.Recording
                 position_y            = positionY,
                 position_z            = positionZ,
                 distance              = distance,
-                car_ordinal           = carOrdinal
+                car_ordinal           = s.CarOrdinal
             };
         }
     }

@@ -52,8 +52,7 @@ namespace SolreLia.Recording
                 string fullPath = Path.Combine(_directory, _filename);
 
                 // false truncates any existing file of the same name instead of appending.
-                var w = new StreamWriter(fullPath, false, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
-                _writer = w;
+                _writer = new StreamWriter(fullPath, false, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
                 DebugLog.Info($"Recording opened: {fullPath}");
             }
             catch (Exception ex)

@@ -218,7 +218,7 @@ namespace SolreLia.Adapters.AssettaCorsa
                     LatAccel = (float)(data.accG_horizontal * 9.80665),
                     LongAccel = (float)(data.accG_frontal * 9.80665),
                     VertAccel = (float)(data.accG_vertical * 9.80665),
-                    Pitch = (float)data.carSlope,
+                    Pitch = data.carSlope,
 
                     IsOnTrack = data.isInPit == 0,
                 };

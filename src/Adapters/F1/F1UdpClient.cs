@@ -75,11 +75,10 @@ namespace SolreLia.Adapters.F1
                 // Packet ID at byte 6, session UID at bytes 7 to 14 and player index at byte 27
                 // are read from fixed header positions.
                 byte packetId = bytes[6];
-                ulong sessionUID = BitConverter.ToUInt64(bytes, 7);
                 byte playerCarIdx = bytes[27];
                 ushort packetFormat = BitConverter.ToUInt16(bytes, 0);
                 PlayerCarIndex = playerCarIdx;
-                SessionUID = sessionUID;
+                SessionUID = BitConverter.ToUInt64(bytes, 7);
                 switch (packetId)
                 {
                     case (byte)PacketType.Motion:

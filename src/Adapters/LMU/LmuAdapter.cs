@@ -468,7 +468,7 @@ namespace SolreLia.Adapters.LMU
 
                     // Status
                     IsOnTrack = scoring.mInPits == 0,
-                    PlayerCarPosition = (int)scoring.mPlace
+                    PlayerCarPosition = scoring.mPlace
                 };
             }
             catch (Exception ex)
