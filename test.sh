@@ -10,4 +10,7 @@ pid=$(stubs/start-server.sh "$data" 5181 2581)
 trap 'kill "$pid" 2>/dev/null || true' EXIT
 export SOLRELIA_API_URL=http://127.0.0.1:5181 SOLRELIA_UPDATES_URL=http://127.0.0.1:5181
 export SOLRELIA_SMTP_HOST=localhost SOLRELIA_SMTP_PORT=2581 SOLRELIA_STANDIN_DATA="$data"
-xvfb-run -a -s "-screen 0 1280x800x24" dotnet test SolreLia.slnx --no-build "$@"
+# -noreset: under Mono a first display connection is opened and closed just before WinForms opens
+# its own; without it Xvfb resets when that first client leaves and now and then refuses WinForms'
+# connection ("Could not open display").
+xvfb-run -a -s "-screen 0 1280x800x24 -noreset" dotnet test SolreLia.slnx --no-build "$@"
